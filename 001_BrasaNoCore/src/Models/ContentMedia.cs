@@ -18,9 +18,3 @@ public class ContentMedia
     /// </summary>
     public int Ordem { get; set; }
 }
-
-public enum MediaKind
-{
-    Imagem,
-    Video
-}

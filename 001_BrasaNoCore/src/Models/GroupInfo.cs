@@ -1,13 +1,5 @@
 namespace BrasaNo.Core.Models;
 
-public enum GroupStatus
-{
-    Normal,
-    Atencao,
-    Pausado,
-    Bloqueado
-}
-
 /// <summary>
 /// Grupo de destino das publicações.
 /// </summary>

@@ -37,6 +37,7 @@ public enum ScheduleRepeat
 
 /// <summary>
 /// Sucesso is 0, so an unset PublishResult reads as Sucesso.
+/// Exports write these names through ToString, so renaming a member changes report contents.
 /// </summary>
 public enum PublishResult
 {

@@ -1,17 +1,6 @@
 namespace BrasaNo.Core.Models;
 
 /// <summary>
-/// Exports write these names through ToString, so renaming a member changes report contents.
-/// </summary>
-public enum PublishResult
-{
-    Sucesso,
-    Erro,
-    Cancelado,
-    Pendente
-}
-
-/// <summary>
 /// Registro local de cada tentativa de publicação — imutável após criado.
 /// </summary>
 public class PublishReport

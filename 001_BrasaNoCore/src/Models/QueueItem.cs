@@ -1,14 +1,5 @@
 namespace BrasaNo.Core.Models;
 
-public enum QueueItemState
-{
-    Pendente,
-    Processando,
-    Sucesso,
-    Erro,
-    Cancelado
-}
-
 /// <summary>
 /// Item da fila persistente — dedup_key impede publicação dupla entre crash/reinicio.
 /// </summary>

@@ -64,7 +64,7 @@ public static class ReportExporter
 
         foreach (var r in reports)
         {
-            // Only Sucesso and Erro are coloured. Cancelado and Pendente get an empty class.
+            // Only Sucesso and Erro are coloured. Pulado and AguardandoUsuario get an empty class.
             var cssClass = r.Resultado == PublishResult.Sucesso ? "sucesso" : r.Resultado == PublishResult.Erro ? "erro" : "";
             sb.Append("<tr>");
             sb.Append("<td>").Append(HtmlEncode(r.Timestamp.ToLocalTime().ToString("dd/MM/yyyy HH:mm"))).Append("</td>");

@@ -62,7 +62,7 @@ LIMIT @limit OFFSET @offset";
         p.Add("limit", limit);
         p.Add("offset", offset);
         var rows = await conn.QueryAsync(sql, p);
-        return rows.Select(r => Map(r)).ToList();
+        return rows.Select(Map).ToList();
     }
 
     public async Task<int> CountAsync(
