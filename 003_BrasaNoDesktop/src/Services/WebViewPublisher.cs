@@ -87,19 +87,19 @@ namespace BrasaNo.Desktop.Services
         }
 
         /// <summary>
-        /// Starts the login page and marks the session Inactive at once. The post-navigation check
+        /// Starts the login page and marks the session Desconectado at once. The post-navigation check
         /// then derives the real state from the loaded page. With no browser attached, only the
         /// state change happens.
         /// </summary>
         public void NavigateToLogin()
         {
             _webView?.CoreWebView2?.Navigate("https://www.facebook.com/login");
-            _appState.SessionState = FacebookSessionState.Inactive;
+            _appState.SessionState = FacebookSessionState.Desconectado;
         }
 
         /// <summary>
         /// Clears the attached profile's browsing data, cookies included, so the next visit starts
-        /// logged out. The state becomes Inactive even when no browser is attached.
+        /// logged out. The state becomes Desconectado even when no browser is attached.
         /// </summary>
         public async Task ClearSessionAsync()
         {
@@ -107,7 +107,7 @@ namespace BrasaNo.Desktop.Services
             {
                 await _webView.CoreWebView2.Profile.ClearBrowsingDataAsync();
             }
-            _appState.SessionState = FacebookSessionState.Inactive;
+            _appState.SessionState = FacebookSessionState.Desconectado;
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace BrasaNo.Desktop.Services
         /// <summary>
         /// Decides the session state in three tiers: URL patterns for security screens, then the
         /// login URL, then a DOM probe. For example, a source ending in /login/checkpoint/x
-        /// contains both '/checkpoint/' and '/login' and resolves to SecurityCheck, because that
+        /// contains both '/checkpoint/' and '/login' and resolves to VerificacaoNecessaria, because that
         /// test runs first.
         /// </summary>
         private async Task CheckSessionStateAsync()
@@ -140,14 +140,14 @@ namespace BrasaNo.Desktop.Services
                 url.Contains("captcha") ||
                 url.Contains("/confirm"))
             {
-                _appState.SessionState = FacebookSessionState.SecurityCheck;
+                _appState.SessionState = FacebookSessionState.VerificacaoNecessaria;
                 return;
             }
 
             // Tela de login
             if (url.Contains("/login"))
             {
-                _appState.SessionState = FacebookSessionState.Inactive;
+                _appState.SessionState = FacebookSessionState.Desconectado;
                 return;
             }
 
@@ -184,20 +184,20 @@ namespace BrasaNo.Desktop.Services
                 // arrives wrapped in double quotes: "logged_out" becomes logged_out after the
                 // trim.
                 var state = result?.Trim('"');
-                // Only an explicit 'logged_out' maps to Inactive. Both 'logged_in' and 'unknown'
-                // map to Active, and so does a script failure in the catch below.
+                // Only an explicit 'logged_out' maps to Desconectado. Both 'logged_in' and 'unknown'
+                // map to Conectado, and so does a script failure in the catch below.
                 if (state == "logged_out")
                 {
-                    _appState.SessionState = FacebookSessionState.Inactive;
+                    _appState.SessionState = FacebookSessionState.Desconectado;
                 }
                 else
                 {
-                    _appState.SessionState = FacebookSessionState.Active;
+                    _appState.SessionState = FacebookSessionState.Conectado;
                 }
             }
             catch
             {
-                _appState.SessionState = FacebookSessionState.Active;
+                _appState.SessionState = FacebookSessionState.Conectado;
             }
         }
 
@@ -238,15 +238,15 @@ namespace BrasaNo.Desktop.Services
                 // The explicit check awaited just above has finished before this read, so the
                 // state reflects the group page rather than an earlier one. Both this stop and the
                 // next set the second flag.
-                if (_appState.SessionState == FacebookSessionState.SecurityCheck)
+                if (_appState.SessionState == FacebookSessionState.VerificacaoNecessaria)
                 {
                     return new PublishAttemptResult(false, true, null,
                         "Verificação de segurança detectada. Publicação pausada para intervenção manual.");
                 }
 
-                // Any state other than Active stops the attempt, including Inactive after a
+                // Any state other than Conectado stops the attempt, including Desconectado after a
                 // redirect to the login page.
-                if (_appState.SessionState != FacebookSessionState.Active)
+                if (_appState.SessionState != FacebookSessionState.Conectado)
                 {
                     return new PublishAttemptResult(false, true, null,
                         "Sessão não está ativa. Reconecte-se ao Facebook.");
@@ -474,11 +474,11 @@ namespace BrasaNo.Desktop.Services
 
                 // 7. Anexar foto via DataTransfer no input[type=file] (falha aqui não impede a publicação)
                 var midiaPath = content.Midias?.FirstOrDefault(m =>
-                    m.Tipo == MediaKind.Image || m.Tipo == MediaKind.Gif)?.CaminhoLocal;
+                    m.Tipo == MediaKind.Imagem || m.Tipo == MediaKind.Album)?.CaminhoLocal;
 
-                // The photo is optional here. Only the first image or GIF is used, a missing path
-                // or file skips this block, and any exception inside it is swallowed, so the post
-                // continues with text only.
+                // The photo is optional here. Only the first Imagem or Album picture is used, a
+                // missing path or file skips this block, and any exception inside it is swallowed,
+                // so the post continues with text only.
                 if (!string.IsNullOrEmpty(midiaPath) && File.Exists(midiaPath))
                 {
                     try
@@ -638,7 +638,7 @@ namespace BrasaNo.Desktop.Services
             var precoEscaped = JsonSerializer.Serialize(precoStr);
 
             // 1. Verifica se tem foto para marketplace (obrigatório)
-            var imagePath = content.Midias?.FirstOrDefault(m => m.Tipo == MediaKind.Image || m.Tipo == MediaKind.Gif)?.CaminhoLocal;
+            var imagePath = content.Midias?.FirstOrDefault(m => m.Tipo == MediaKind.Imagem || m.Tipo == MediaKind.Album)?.CaminhoLocal;
             // The photo check runs before any click, so a missing image skips the group without
             // touching the page. Unlike the discussion flow, a listing does not proceed without a
             // photo.
@@ -1026,13 +1026,13 @@ namespace BrasaNo.Desktop.Services
         public async Task<GroupImportResult> ImportUserGroupsAsync(CancellationToken ct = default)
         {
             // Both guards read existing state before navigating. The session must already be
-            // Active from an earlier check, or the import never leaves the current page. Every
+            // Conectado from an earlier check, or the import never leaves the current page. Every
             // failure returns an empty list rather than null.
             if (_webView?.CoreWebView2 == null)
                 return new GroupImportResult(false, new List<ImportedGroup>(),
                     "Navegador não inicializado. Abra a janela do Facebook primeiro.");
 
-            if (_appState.SessionState != FacebookSessionState.Active)
+            if (_appState.SessionState != FacebookSessionState.Conectado)
                 return new GroupImportResult(false, new List<ImportedGroup>(),
                     "Faça login no Facebook primeiro.");
 
@@ -1045,7 +1045,7 @@ namespace BrasaNo.Desktop.Services
                 // An explicit check after the fixed wait, so a redirect to a security screen is
                 // caught before any scraping.
                 await CheckSessionStateAsync();
-                if (_appState.SessionState == FacebookSessionState.SecurityCheck)
+                if (_appState.SessionState == FacebookSessionState.VerificacaoNecessaria)
                     return new GroupImportResult(false, new List<ImportedGroup>(),
                         "Verificação de segurança detectada. Resolva manualmente.");
 
@@ -1096,7 +1096,7 @@ namespace BrasaNo.Desktop.Services
                 return new GroupImportResult(false, new List<ImportedGroup>(),
                     "Navegador não inicializado. Abra a janela do Facebook primeiro.");
 
-            if (_appState.SessionState != FacebookSessionState.Active)
+            if (_appState.SessionState != FacebookSessionState.Conectado)
                 return new GroupImportResult(false, new List<ImportedGroup>(),
                     "Faça login no Facebook primeiro.");
 
@@ -1122,7 +1122,7 @@ namespace BrasaNo.Desktop.Services
                 await Task.Delay(4500, ct);
                 await CheckSessionStateAsync();
 
-                if (_appState.SessionState == FacebookSessionState.SecurityCheck)
+                if (_appState.SessionState == FacebookSessionState.VerificacaoNecessaria)
                     return new GroupImportResult(false, new List<ImportedGroup>(),
                         "Verificação de segurança detectada. Resolva manualmente na janela do Facebook.");
 
@@ -1136,7 +1136,7 @@ namespace BrasaNo.Desktop.Services
                 }
 
                 await CheckSessionStateAsync();
-                if (_appState.SessionState == FacebookSessionState.SecurityCheck)
+                if (_appState.SessionState == FacebookSessionState.VerificacaoNecessaria)
                     return new GroupImportResult(false, new List<ImportedGroup>(),
                         "Verificação de segurança detectada durante a busca. Resolva manualmente.");
 
@@ -1363,10 +1363,10 @@ namespace BrasaNo.Desktop.Services
                 // 2. Verifica sessão/checkpoint
                 await CheckSessionStateAsync();
                 // Same two session stops as the group flow, both setting the second flag.
-                if (_appState.SessionState == FacebookSessionState.SecurityCheck)
+                if (_appState.SessionState == FacebookSessionState.VerificacaoNecessaria)
                     return new PublishAttemptResult(false, true, null,
                         "Verificação de segurança detectada. Story pausado para intervenção manual.");
-                if (_appState.SessionState != FacebookSessionState.Active)
+                if (_appState.SessionState != FacebookSessionState.Conectado)
                     return new PublishAttemptResult(false, true, null,
                         "Sessão não está ativa. Reconecte-se ao Facebook.");
 
@@ -1462,7 +1462,7 @@ namespace BrasaNo.Desktop.Services
 
                 // 5. Verifica se sessão ainda ok após upload
                 await CheckSessionStateAsync();
-                if (_appState.SessionState == FacebookSessionState.SecurityCheck)
+                if (_appState.SessionState == FacebookSessionState.VerificacaoNecessaria)
                     return new PublishAttemptResult(false, true, null,
                         "Verificação de segurança durante o story. Pausado para intervenção manual.");
 

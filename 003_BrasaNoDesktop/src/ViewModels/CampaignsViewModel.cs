@@ -77,12 +77,12 @@ public sealed partial class CampaignsViewModel : ViewModelBase
             return;
         }
 
-        // New campaigns always start in Editando state with Fixa rotation, whatever was chosen
+        // New campaigns always start in Rascunho state with Fixa rotation, whatever was chosen
         // before.
         var campaign = new Campaign
         {
             Nome = name,
-            Estado = CampaignState.Editando,
+            Estado = CampaignState.Rascunho,
             Rotacao = ContentRotation.Fixa,
             CriadaEm = DateTime.UtcNow,
         };

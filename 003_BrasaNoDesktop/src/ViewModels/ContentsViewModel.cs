@@ -70,7 +70,7 @@ public sealed partial class ContentsViewModel : ViewModelBase
         _dbContext = dbContext;
 
         foreach (var v in VariableResolver.Available)
-            AvailableVariables.Add(v.Placeholder);
+            AvailableVariables.Add(v.Variavel);
 
         // Auto-start in edit mode with empty fields
         IsEditing = true;
@@ -307,11 +307,11 @@ public sealed partial class ContentsViewModel : ViewModelBase
             foreach (var file in dialog.FileNames)
             {
                 // Ordem is the count before adding, so items are numbered in sequence. Picking
-                // three files into an empty list gives Photo 0, Gallery 1, Gallery 2.
+                // three files into an empty list gives Imagem 0, Album 1, Album 2.
                 EditMedia.Add(new ContentMedia
                 {
                     CaminhoLocal = file,
-                    Tipo = EditMedia.Count > 0 ? MediaKind.Gallery : MediaKind.Photo,
+                    Tipo = EditMedia.Count > 0 ? MediaKind.Album : MediaKind.Imagem,
                     Ordem = EditMedia.Count
                 });
             }
@@ -319,10 +319,10 @@ public sealed partial class ContentsViewModel : ViewModelBase
             // Update kind if there are now 2+ images
             if (EditMedia.Count > 1)
             {
-                // With two or more items every kind becomes Gallery, which also turns the first
-                // Photo in the example into a Gallery.
+                // With two or more items every kind becomes Album, which also turns the first
+                // Imagem in the example into an Album.
                 foreach (var m in EditMedia)
-                    m.Tipo = MediaKind.Gallery;
+                    m.Tipo = MediaKind.Album;
             }
         }
     }

@@ -115,21 +115,21 @@ public sealed partial class DashboardViewModel : ViewModelBase
             });
         }
         TotalGroups = allGroups.Count;
-        AvailableGroups = allGroups.Count(g => g.Status == GroupStatus.Available);
-        PendingGroups = allGroups.Count(g => g.Status == GroupStatus.Pending);
+        AvailableGroups = allGroups.Count(g => g.Status == GroupStatus.Disponivel);
+        PendingGroups = allGroups.Count(g => g.Status == GroupStatus.Pendente);
         OnPropertyChanged(nameof(SelectedGroupsCount));
         OnPropertyChanged(nameof(AvailableGroupsCount));
 
-        PostsTotal = await _reportRepo.CountAsync(result: PublishResult.Sucesso);
-        PostsErrors = await _reportRepo.CountAsync(result: PublishResult.Erro);
+        PostsTotal = await _reportRepo.CountAsync(null, null, null, PublishResult.Sucesso);
+        PostsErrors = await _reportRepo.CountAsync(null, null, null, PublishResult.Erro);
         // Midnight of the current BrazilTime date, converted with ToUniversalTime. Only successes
         // from that point on count as today's posts.
         var todayStart = BrazilTime.Now.Date.ToUniversalTime();
-        PostsToday = await _reportRepo.CountAsync(fromDate: todayStart, result: PublishResult.Sucesso);
+        PostsToday = await _reportRepo.CountAsync(todayStart, null, null, PublishResult.Sucesso);
 
         var allStories = await _storyRepo.GetAllAsync();
-        StoriesScheduled = allStories.Count(s => s.Status == StoryStatus.Scheduled);
-        StoriesPosted = allStories.Count(s => s.Status == StoryStatus.Published);
+        StoriesScheduled = allStories.Count(s => s.Status == StoryStatus.Agendado);
+        StoriesPosted = allStories.Count(s => s.Status == StoryStatus.Postado);
 
         // Progress from queue items
         if (campaign is not null)
@@ -152,13 +152,13 @@ public sealed partial class DashboardViewModel : ViewModelBase
                 DailyLimitPerGroup = "(Não configurado)";
             }
 
-            // Only these four states make up the total. The Completed count is queried again below
+            // Only these four states make up the total. The Concluido count is queried again below
             // for the numerator.
-            var totalItems = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Pending)
-                + await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Completed)
-                + await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Failed)
-                + await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Skipped);
-            var completed = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Completed);
+            var totalItems = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Pendente)
+                + await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Concluido)
+                + await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Erro)
+                + await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Pulado);
+            var completed = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Concluido);
             TotalCount = totalItems;
             CompletedCount = completed;
             // Math.Round defaults to rounding halves to even. For example, 3 of 8 gives 37.5,
@@ -169,7 +169,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
         RecentActivities.Clear();
         // Takes the first ten report entries for the active campaign's id, or for a null id when
         // no campaign is active.
-        var recent = await _reportRepo.SearchAsync(campaignId: campaign?.Id, skip: 0, take: 10);
+        var recent = await _reportRepo.SearchAsync(null, null, campaign?.Id, null, null, 0, 10);
         foreach (var r in recent)
         {
             // A result outside these cases shows "—". An error with no MotivoErro shows

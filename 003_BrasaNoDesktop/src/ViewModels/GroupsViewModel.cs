@@ -105,7 +105,7 @@ public sealed partial class GroupsViewModel : ViewModelBase
             if (existingUrls.Contains(g.url)) continue;
             // Account groups are ones the user already belongs to, so they are stored as
             // authorized, unlike search imports.
-            novos.Add(new GroupInfo { Nome = g.nome, Url = g.url, Autorizado = true, Status = GroupStatus.Sugerido, Ativo = true });
+            novos.Add(new GroupInfo { Nome = g.nome, Url = g.url, Autorizado = true, Status = GroupStatus.Pendente, Ativo = true });
         }
 
         if (novos.Count > 0)
@@ -177,7 +177,7 @@ public sealed partial class GroupsViewModel : ViewModelBase
     {
         EditId = 0;
         // Clears the text fields in one chained assignment; Status is not part of the form, and
-        // new groups always start as Sugerido.
+        // new groups always start as Pendente.
         EditNome = EditUrl = EditCategoria = EditCidade = EditObservacoes = "";
         EditAutorizado = true;
         EditLimiteIndividual = null;
@@ -225,7 +225,7 @@ public sealed partial class GroupsViewModel : ViewModelBase
                 Observacoes = string.IsNullOrWhiteSpace(EditObservacoes) ? null : EditObservacoes.Trim(),
                 Autorizado = EditAutorizado,
                 LimiteIndividual = EditLimiteIndividual,
-                Status = GroupStatus.Sugerido
+                Status = GroupStatus.Pendente
             });
             StatusMessage = "Grupo adicionado.";
         }
@@ -302,7 +302,7 @@ public sealed partial class GroupsViewModel : ViewModelBase
                         Categoria = parts.Length > 2 ? parts[2].Trim().Trim('"') : null,
                         Cidade = parts.Length > 3 ? parts[3].Trim().Trim('"') : null,
                         Autorizado = true,
-                        Status = GroupStatus.Sugerido
+                        Status = GroupStatus.Pendente
                     });
                 }
             }
@@ -352,6 +352,11 @@ public sealed partial class GroupsViewModel : ViewModelBase
 
     public void SyncSelectedToAppState()
     {
+        foreach (var g in Groups)
+        {
+            if (g.IsSelected) _appState.SelectedGroupIds.Add(g.Id);
+            else _appState.SelectedGroupIds.Remove(g.Id);
+        }
     }
 
     [RelayCommand]
@@ -528,14 +533,14 @@ public sealed partial class GroupsViewModel : ViewModelBase
             return;
         }
 
-        // Search finds are stored unauthorized with Status Sugerido; Categoria keeps the displayed
+        // Search finds are stored unauthorized with Status Pendente; Categoria keeps the displayed
         // type label, or null for Qualquer.
         var novos = marcados.Select(r => new GroupInfo
         {
             Nome = r.Nome,
             Url = r.Url,
             Autorizado = false,
-            Status = GroupStatus.Sugerido,
+            Status = GroupStatus.Pendente,
             Ativo = true,
             Categoria = FbSearchTipo == "Qualquer" ? null : FbSearchTipo
         }).ToList();

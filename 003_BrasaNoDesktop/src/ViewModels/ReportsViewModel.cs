@@ -125,7 +125,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
             System.Windows.MessageBoxButton.YesNo,
             System.Windows.MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Yes)
         {
-            await _reportRepo.ClearAsync();
+            await _reportRepo.ClearAsync(null);
             // Reloading brings the list and TotalCount in line with what the repository now holds.
             await LoadAsync();
             StatusMessage = "Relatórios limpos.";

@@ -88,20 +88,20 @@ public sealed partial class ShellViewModel : ViewModelBase
     private ViewModelBase? _currentPage;
 
     [ObservableProperty]
-    private LicenseState _licenseState = LicenseState.NaoAtivado;
+    private LicenseState _licenseState = LicenseState.NaoAtivada;
 
     [ObservableProperty]
     private FacebookSessionState _sessionState;
 
     [ObservableProperty]
-    private RunnerStatus _runnerStatus = RunnerStatus.Idle;
+    private RunnerStatus _runnerStatus = RunnerStatus.Pronto;
 
     [ObservableProperty]
     private string _licensePlan = "";
 
     /// <summary>
     /// Guarantees an active campaign. With no stored campaigns it inserts a draft named
-    /// "Publicações" with sequential rotation; otherwise it takes the first campaign returned by
+    /// "Publicações" with Fixa rotation; otherwise it takes the first campaign returned by
     /// GetAllAsync.
     /// </summary>
     private async Task EnsureDefaultCampaignAsync()
@@ -114,7 +114,7 @@ public sealed partial class ShellViewModel : ViewModelBase
             {
                 Nome = "Publicações",
                 Estado = CampaignState.Rascunho,
-                Rotacao = ContentRotation.Sequencial,
+                Rotacao = ContentRotation.Fixa,
                 CriadaEm = DateTime.UtcNow
             };
             await _campaignRepo.InsertAsync(campaign);
@@ -128,11 +128,11 @@ public sealed partial class ShellViewModel : ViewModelBase
     {
         var result = await _licenseService.ValidateAsync();
         // Only a valid result that carries Info updates the state. An invalid result leaves the
-        // defaults in place: NaoAtivado and an empty plan.
+        // defaults in place: NaoAtivada and an empty plan.
         if (result is { Valid: true, Info: not null })
         {
-            LicenseState = result.Info.Estado;
-            LicensePlan = $"Plano {result.Info.Plano}";
+            _appState.LicenseState = result.Info.Estado;
+            _appState.LicensePlan = $"Plano {result.Info.Plano}";
         }
     }
 
@@ -159,7 +159,7 @@ public sealed partial class ShellViewModel : ViewModelBase
             var mensagem = license.ErrorMessage ?? "Licença inválida. Verifique na aba Licença.";
             // For an expired trial or an expired licence, this fixed text replaces any
             // ErrorMessage returned by the service.
-            if (info is not null && (info.Estado == LicenseState.TrialExpirado || info.Estado == LicenseState.Expirado))
+            if (info is not null && (info.Estado == LicenseState.TrialExpirado || info.Estado == LicenseState.Vencida))
                 mensagem = "Seu período gratuito de 7 dias terminou. Suas campanhas e configurações continuam salvas. Ative uma licença mensal ou vitalícia para continuar publicando.";
             System.Windows.MessageBox.Show(mensagem, "Licença", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
             _nav.NavigateTo(NavPage.Licenca);
@@ -217,7 +217,7 @@ public sealed partial class ShellViewModel : ViewModelBase
         else
         {
             // Fallback: grupos ativos e autorizados
-            groups = allGroups.Where(g => g.Ativo && g.Status == GroupStatus.Autorizado).ToList();
+            groups = allGroups.Where(g => g.Ativo && g.Autorizado).ToList();
         }
 
         var schedule = await _scheduleRepo.GetByCampaignAsync(campaign.Id);
@@ -268,8 +268,8 @@ public sealed partial class ShellViewModel : ViewModelBase
         await _queueBuilder.BuildAsync(campaign, groups, contents, campaign.Rotacao);
 
         _cts = new CancellationTokenSource();
-        RunnerStatus = RunnerStatus.Running;
-        _appState.RunnerStatus = RunnerStatus.Running;
+        RunnerStatus = RunnerStatus.Executando;
+        _appState.RunnerStatus = RunnerStatus.Executando;
 
         // Lê intervalo mínimo entre reposts no mesmo grupo
         var intervaloStr = await _settingsRepo.GetAsync("intervalo_minimo_grupo_dias");
@@ -290,9 +290,9 @@ public sealed partial class ShellViewModel : ViewModelBase
         finally
         {
             // This block runs whether RunAsync completes, is cancelled or throws, so every run
-            // ends with the status set to Idle and the summary shown.
-            RunnerStatus = RunnerStatus.Idle;
-            _appState.RunnerStatus = RunnerStatus.Idle;
+            // ends with the status set to Pronto and the summary shown.
+            RunnerStatus = RunnerStatus.Pronto;
+            _appState.RunnerStatus = RunnerStatus.Pronto;
             _runner.OnEvent -= OnRunnerEvent;
             _runner.RevalidateLicense = null;
 
@@ -311,7 +311,7 @@ public sealed partial class ShellViewModel : ViewModelBase
     {
         try
         {
-            var sucesso = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Sucesso);
+            var sucesso = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Concluido);
             var erro = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Erro);
             var pulado = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Pulado);
             var pendente = await _queueRepo.CountByStateAsync(campaign.Id, QueueItemState.Pendente);
@@ -351,13 +351,13 @@ public sealed partial class ShellViewModel : ViewModelBase
             switch (evt)
             {
                 case RunnerEvent.RequiresInterventionEvent r:
-                    RunnerStatus = RunnerStatus.Intervention;
-                    _appState.RunnerStatus = RunnerStatus.Intervention;
+                    RunnerStatus = RunnerStatus.AguardandoUsuario;
+                    _appState.RunnerStatus = RunnerStatus.AguardandoUsuario;
                     System.Windows.MessageBox.Show(r.Reason + "\n\nResolva manualmente na janela do navegador e reinicie a campanha.",
                         "Intervenção necessária", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                     break;
                 case RunnerEvent.SessionLostEvent:
-                    RunnerStatus = RunnerStatus.Intervention;
+                    RunnerStatus = RunnerStatus.AguardandoUsuario;
                     System.Windows.MessageBox.Show("Sessão do Facebook perdida. Reconecte-se e reinicie a campanha.",
                         "Sessão perdida", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                     break;
@@ -375,16 +375,16 @@ public sealed partial class ShellViewModel : ViewModelBase
     private void PauseCampaign()
     {
         _cts?.Cancel();
-        RunnerStatus = RunnerStatus.Paused;
-        _appState.RunnerStatus = RunnerStatus.Paused;
+        RunnerStatus = RunnerStatus.Pausado;
+        _appState.RunnerStatus = RunnerStatus.Pausado;
     }
 
     [RelayCommand]
     private void StopCampaign()
     {
         _cts?.Cancel();
-        RunnerStatus = RunnerStatus.Idle;
-        _appState.RunnerStatus = RunnerStatus.Idle;
+        RunnerStatus = RunnerStatus.Pronto;
+        _appState.RunnerStatus = RunnerStatus.Pronto;
     }
 
     /// <summary>

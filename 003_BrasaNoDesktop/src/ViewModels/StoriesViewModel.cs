@@ -220,7 +220,7 @@ public sealed partial class StoriesViewModel : ViewModelBase
             {
                 CaminhoImagem = destino,
                 AgendadoPara = agenda,
-                Status = StoryStatus.Pending,
+                Status = StoryStatus.Agendado,
                 CriadoEm = DateTime.UtcNow
             };
             await _storyRepo.InsertAsync(story);
@@ -328,15 +328,15 @@ public sealed partial class StoryItemVm : ObservableObject
         HoraTexto = s.AgendadoPara.ToString("HH:mm");
         HorarioTexto = s.AgendadoPara.ToString("dd/MM/yyyy HH:mm");
         Miniatura = LoadThumb(s.CaminhoImagem);
-        // Posted appends the posting time when one is stored, and Failed appends the stored error
+        // Postado appends the posting time when one is stored, and Falhou appends the stored error
         // text when it is not empty.
         StatusTexto = s.Status switch
         {
-            StoryStatus.Pending => "🕐 Agendado",
-            StoryStatus.Running => "⏳ Postando...",
-            StoryStatus.Posted => "✅ Postado" + (s.PostadoEm.HasValue ? $" ({s.PostadoEm:HH:mm})" : ""),
-            StoryStatus.Failed => "❌ Falhou" + (string.IsNullOrEmpty(s.Erro) ? "" : ": " + s.Erro),
-            StoryStatus.Cancelled => "Cancelado",
+            StoryStatus.Agendado => "🕐 Agendado",
+            StoryStatus.Postando => "⏳ Postando...",
+            StoryStatus.Postado => "✅ Postado" + (s.PostadoEm.HasValue ? $" ({s.PostadoEm:HH:mm})" : ""),
+            StoryStatus.Falhou => "❌ Falhou" + (string.IsNullOrEmpty(s.Erro) ? "" : ": " + s.Erro),
+            StoryStatus.Cancelado => "Cancelado",
             _ => s.Status.ToString()
         };
     }
