@@ -198,6 +198,21 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
+    public async Task Groups_InsertAfterDeletingHighestId_GetsNewId()
+    {
+        var (groups, reports) = (new GroupRepository(_t.Db), new ReportRepository(_t.Db));
+        await groups.InsertAsync(new GroupInfo { Nome = "A", Url = "a" });
+        var last = await groups.InsertAsync(new GroupInfo { Nome = "B", Url = "b" });
+        await reports.InsertAsync(new PublishReport { CampaignId = await NewCampaign(), GroupId = last, ContentId = 1 });
+        await groups.DeleteAsync(last);
+
+        var novo = await groups.InsertAsync(new GroupInfo { Nome = "C", Url = "c" });
+
+        Assert.True(novo > last);
+        Assert.Null(Assert.Single(await reports.SearchAsync(null, null, null, last, null)).GroupNome);
+    }
+
+    [Fact]
     public async Task Queue_BulkInsertDedupNextPendingUpdateCount()
     {
         var camp = await NewCampaign();

@@ -2,7 +2,8 @@
  * Creates the SQLite tables that the repositories read and write, if they do not exist yet.
  * Dates and enum names are TEXT, numbers and flags INTEGER. Deleting a campaign cascades to its
  * contents, their media, its schedule and its queue items; queue items and reports keep the ids
- * of groups and contents that are gone, since their readers LEFT JOIN them.
+ * of groups and contents that are gone, since their readers LEFT JOIN them. Campaign, content and
+ * group ids are AUTOINCREMENT, so a deleted row's id is never handed to a new row.
  */
 namespace BrasaNo.Data.Sqlite;
 
@@ -10,14 +11,14 @@ public static class SchemaInitializer
 {
     private const string Sql = """
         CREATE TABLE IF NOT EXISTS campaigns (
-            id INTEGER PRIMARY KEY,
+            id INTEGER PRIMARY KEY AUTOINCREMENT,
             nome TEXT NOT NULL,
             estado TEXT NOT NULL,
             rotacao TEXT NOT NULL,
             criada_em TEXT NOT NULL,
             atualizada_em TEXT);
         CREATE TABLE IF NOT EXISTS contents (
-            id INTEGER PRIMARY KEY,
+            id INTEGER PRIMARY KEY AUTOINCREMENT,
             campaign_id INTEGER NOT NULL REFERENCES campaigns(id) ON DELETE CASCADE,
             titulo_interno TEXT NOT NULL,
             texto TEXT NOT NULL,
@@ -33,7 +34,7 @@ public static class SchemaInitializer
             tipo TEXT NOT NULL,
             ordem INTEGER NOT NULL);
         CREATE TABLE IF NOT EXISTS groups_info (
-            id INTEGER PRIMARY KEY,
+            id INTEGER PRIMARY KEY AUTOINCREMENT,
             nome TEXT NOT NULL,
             url TEXT NOT NULL,
             categoria TEXT,

@@ -148,7 +148,7 @@ public sealed partial class GroupsViewModel : ViewModelBase
                 Id = g.Id,
                 Nome = g.Nome,
                 Status = g.Status.ToString(),
-                UltimaPostagem = g.UltimaPublicacao?.ToString("dd/MM/yyyy HH:mm") ?? "—",
+                UltimaPostagem = g.UltimaPublicacao?.ToLocalTime().ToString("dd/MM/yyyy HH:mm") ?? "—",
                 IsSelected = _appState.SelectedGroupIds.Contains(g.Id),
                 Url = g.Url,
                 Cidade = g.Cidade ?? ""

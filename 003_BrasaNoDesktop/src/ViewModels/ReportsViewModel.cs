@@ -53,12 +53,15 @@ public sealed partial class ReportsViewModel : ViewModelBase
     {
         // Clearing first keeps rows from the previous search out of the new result.
         Reports.Clear();
-        // Picker dates are local times and are converted to UTC before the search.
+        // Picker dates are local times and are converted to UTC before the search. "Até" is the
+        // last day included, so its bound is the start of the next day.
         var rows = await _reportRepo.SearchAsync(
             FilterFrom?.ToUniversalTime(),
-            FilterTo?.ToUniversalTime(),
+            FilterTo?.Date.AddDays(1).ToUniversalTime(),
             null, null, ParseResultFilter());
-        foreach (var r in rows) Reports.Add(r);
+        // Stored in UTC, shown in local time like the Painel; the exports keep it, as ToLocalTime
+        // leaves a local time as it is.
+        foreach (var r in rows) { r.Timestamp = r.Timestamp.ToLocalTime(); Reports.Add(r); }
         // Counts only the rows just loaded, so it reflects the filtered result.
         TotalCount = Reports.Count;
     }

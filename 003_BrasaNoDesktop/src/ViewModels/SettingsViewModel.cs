@@ -126,8 +126,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
         try
         {
-            // Copies the database file as it is on disk, overwriting any file already at the
-            // chosen name.
+            // Closing the pooled connections folds the WAL into the database file, which is then
+            // copied, overwriting any file already at the chosen name.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             File.Copy(_db.DatabasePath, dialog.FileName, true);
             StatusMessage = $"Backup salvo: {Path.GetFileName(dialog.FileName)}";
         }
@@ -156,7 +157,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
         try
         {
             // The chosen file replaces the live database file directly, and the status message
-            // asks for a restart to use the restored data.
+            // asks for a restart to use the restored data. Pooled connections are closed first, so
+            // none holds the file and no WAL is replayed over it.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             File.Copy(dialog.FileName, _db.DatabasePath, true);
             StatusMessage = "Backup restaurado. Reinicie o aplicativo para aplicar.";
         }

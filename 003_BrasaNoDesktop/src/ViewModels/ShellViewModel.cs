@@ -287,6 +287,10 @@ public sealed partial class ShellViewModel : ViewModelBase
         {
             await _runner.RunAsync(campaign, schedule, _cts.Token, minDiasPorGrupo);
         }
+        catch (OperationCanceledException)
+        {
+            // Pausar and Parar cancel the token; the run then ends like one that finished.
+        }
         finally
         {
             // This block runs whether RunAsync completes, is cancelled or throws, so every run
