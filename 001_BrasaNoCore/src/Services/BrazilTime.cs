@@ -28,4 +28,7 @@ public static class BrazilTime
 
     /// <summary>Apenas a data de hoje em Brasília.</summary>
     public static DateTime Today => Now.Date;
+
+    /// <summary>Converte uma data e hora de Brasília para UTC.</summary>
+    public static DateTime ToUtc(DateTime brasilia) => TimeZoneInfo.ConvertTimeToUtc(brasilia, _brasiliaZone);
 }

@@ -50,6 +50,12 @@ public sealed class UpdateService
         {
             return new DownloadResult(false, null, "URL de download não disponível.");
         }
+        // Without the SHA-256 from the version reply the file cannot be verified, so it is not
+        // downloaded or offered for installation.
+        if (string.IsNullOrEmpty(update.Sha256))
+        {
+            return new DownloadResult(false, null, "Atualização sem SHA-256 para verificação. Download recusado por segurança.");
+        }
 
         try
         {
@@ -80,7 +86,7 @@ public sealed class UpdateService
                 }
             }
 
-            // Validate SHA-256 if provided
+            // Validate SHA-256 (required above)
             if (!string.IsNullOrEmpty(update.Sha256))
             {
                 fileStream.Close();

@@ -202,11 +202,11 @@ namespace BrasaNo.Desktop.Services
         }
 
         /// <summary>
-        /// Reports only whether AttachAsync has completed; it does not consult SessionState.
+        /// True once AttachAsync has completed and the last session check found the user logged in.
         /// </summary>
         public Task<bool> IsSessionActiveAsync()
         {
-            return Task.FromResult(IsInitialized);
+            return Task.FromResult(IsInitialized && _appState.SessionState == FacebookSessionState.Conectado);
         }
 
         /// <summary>
@@ -929,10 +929,11 @@ namespace BrasaNo.Desktop.Services
             // values register the change. The script then sets the condition dropdown to 'novo',
             // 'new' or 'novo(a)', or to the first option, and opens 'Mais detalhes' to write the
             // description.
-            var fillResult = await _webView.CoreWebView2.ExecuteScriptAsync(nextScript);
-            // The fill script's internal sleeps add up to at most four seconds (500 + 500 + 1000 +
-            // 500 + 1500 ms), so this five-second wait covers them before the next button is
-            // searched.
+            // The fill script is async, and ExecuteScriptAsync would return its promise as "{}", so
+            // it runs through Runtime.evaluate, which waits for the promise and returns its value.
+            var fillResult = await _webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate",
+                JsonSerializer.Serialize(new { expression = nextScript, awaitPromise = true, returnByValue = true }));
+            // Five more seconds let the form settle before the next button is searched.
             await Task.Delay(5000, ct);
 
             if (fillResult?.Contains("no_fields") == true)
@@ -999,6 +1000,12 @@ namespace BrasaNo.Desktop.Services
                 {
                     await Task.Delay(2000, ct);
                 }
+            }
+
+            if (!clicouPublicar)
+            {
+                return new PublishAttemptResult(false, false, null,
+                    "Campos preenchidos mas botão 'Publicar' final não encontrado. Verifique manualmente.");
             }
 
             await Task.Delay(3000, ct);

@@ -226,6 +226,8 @@ public sealed partial class ContentsViewModel : ViewModelBase
             TituloInterno = content.TituloInterno + " (cópia)",
             Texto = content.Texto,
             Link = content.Link,
+            TituloAnuncio = content.TituloAnuncio,
+            Preco = content.Preco,
             Ordem = Contents.Count,
             Midias = content.Midias.Select(m => new ContentMedia
             {

@@ -1,6 +1,6 @@
 /*
  * Builds a dashboard snapshot from several repositories and the shared app state. One load method
- * does all the work. The constructor starts it, and the refresh command runs it again. It reads
+ * does all the work. The refresh command runs it, first from the constructor. It reads
  * the active campaign from AppState, then groups, report counts, stories, the schedule and queue
  * counts, and finally the latest report entries. Each result goes into a bindable property, and
  * the two collections are cleared and refilled. The row classes hold text that is already
@@ -40,8 +40,8 @@ public sealed partial class DashboardViewModel : ViewModelBase
 
     public override string Title => "Painel de automação";
     /// <summary>
-    /// Recomputed from Groups on every read. A row's IsSelected change does not raise it, so the
-    /// load and SelectAll raise it by hand after changing selection.
+    /// Recomputed from Groups on every read. Each row's IsSelected change raises it, and the load
+    /// and SelectAll raise it by hand after changing selection.
     /// </summary>
     public int SelectedGroupsCount => Groups.Count(g => g.IsSelected);
     public int AvailableGroupsCount => Groups.Count;
@@ -72,9 +72,9 @@ public sealed partial class DashboardViewModel : ViewModelBase
         _queueRepo = queueRepo;
         _storyRepo = storyRepo;
         _appState = appState;
-        // The returned task is discarded, so the constructor returns before any data arrives.
-        // Properties then fill in as each await completes.
-        LoadRealDataAsync();
+        // Runs through the refresh command, so the constructor returns before any data arrives,
+        // Atualizar stays disabled until this load ends, and a failure is reported.
+        RefreshCommand.Execute(null);
     }
 
     private async Task LoadRealDataAsync()
@@ -106,13 +106,18 @@ public sealed partial class DashboardViewModel : ViewModelBase
         {
             // A row starts selected only when its group is both Ativo and Autorizado. The last
             // post is shown in local time, or "—" when there is none.
-            Groups.Add(new DashboardGroupRow
+            var row = new DashboardGroupRow
             {
                 Nome = g.Nome,
                 Status = g.Status.ToString(),
                 UltimaPostagem = g.UltimaPublicacao?.ToLocalTime().ToString("dd/MM/yyyy HH:mm") ?? "—",
                 IsSelected = g.Ativo && g.Autorizado
-            });
+            };
+            row.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(DashboardGroupRow.IsSelected)) OnPropertyChanged(nameof(SelectedGroupsCount));
+            };
+            Groups.Add(row);
         }
         TotalGroups = allGroups.Count;
         AvailableGroups = allGroups.Count(g => g.Status == GroupStatus.Disponivel);
@@ -122,9 +127,9 @@ public sealed partial class DashboardViewModel : ViewModelBase
 
         PostsTotal = await _reportRepo.CountAsync(null, null, null, PublishResult.Sucesso);
         PostsErrors = await _reportRepo.CountAsync(null, null, null, PublishResult.Erro);
-        // Midnight of the current BrazilTime date, converted with ToUniversalTime. Only successes
-        // from that point on count as today's posts.
-        var todayStart = BrazilTime.Now.Date.ToUniversalTime();
+        // Midnight of the current BrazilTime date, converted from Brasília time to UTC. Only
+        // successes from that point on count as today's posts.
+        var todayStart = BrazilTime.ToUtc(BrazilTime.Today);
         PostsToday = await _reportRepo.CountAsync(todayStart, null, null, PublishResult.Sucesso);
 
         var allStories = await _storyRepo.GetAllAsync();
@@ -134,8 +139,8 @@ public sealed partial class DashboardViewModel : ViewModelBase
         // Progress from queue items
         if (campaign is not null)
         {
-            // This block runs only with an active campaign. With none, the schedule text and
-            // progress values keep whatever they held before.
+            // This block runs only with an active campaign. With none, the else below resets the
+            // schedule text and progress values.
             var schedule = await _scheduleRepo.GetByCampaignAsync(campaign.Id);
             if (schedule is not null)
             {
@@ -165,6 +170,12 @@ public sealed partial class DashboardViewModel : ViewModelBase
             // which becomes 38. An empty queue shows 0 instead of dividing by zero.
             ProgressPercent = totalItems > 0 ? Math.Round((double)completed / totalItems * 100, 0) : 0;
         }
+        else
+        {
+            StartDateTime = IntervalRange = DailyLimitPerGroup = "—";
+            TotalCount = CompletedCount = 0;
+            ProgressPercent = 0;
+        }
 
         RecentActivities.Clear();
         // Takes the first ten report entries for the active campaign's id, or for a null id when
@@ -192,8 +203,8 @@ public sealed partial class DashboardViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Generates SelectAllCommand. It marks every loaded row, then raises SelectedGroupsCount
-    /// because the row changes do not.
+    /// Generates SelectAllCommand. It marks every loaded row, then raises SelectedGroupsCount once
+    /// more.
     /// </summary>
     [RelayCommand]
     private void SelectAll()
@@ -210,7 +221,15 @@ public sealed partial class DashboardViewModel : ViewModelBase
     [RelayCommand]
     private async Task RefreshAsync()
     {
-        await LoadRealDataAsync();
+        try
+        {
+            await LoadRealDataAsync();
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show($"Erro ao carregar o painel: {ex.Message}", "Painel",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+        }
     }
 }
 

@@ -130,8 +130,15 @@ public sealed partial class GroupsViewModel : ViewModelBase
     /// </summary>
     partial void OnSearchTermChanged(string value) => _ = LoadAsync();
 
+    /// <summary>
+    /// Raised by each LoadAsync; a load that finds it changed after its query leaves the list to
+    /// the newer one, so overlapping reloads do not both append rows.
+    /// </summary>
+    private int _loadVersion;
+
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         Groups.Clear();
         IReadOnlyList<GroupInfo> groups;
 
@@ -140,6 +147,7 @@ public sealed partial class GroupsViewModel : ViewModelBase
             groups = await _groupRepo.GetAllAsync();
         else
             groups = await _groupRepo.SearchAsync(SearchTerm, FilterStatus);
+        if (version != _loadVersion) return;
 
         foreach (var g in groups)
         {
@@ -265,6 +273,7 @@ public sealed partial class GroupsViewModel : ViewModelBase
     {
         if (row == null) return;
         await _groupRepo.DeleteAsync(row.Id);
+        _appState.SelectedGroupIds.Remove(row.Id);
         await LoadAsync();
         StatusMessage = "Grupo removido.";
     }
@@ -395,6 +404,7 @@ public sealed partial class GroupsViewModel : ViewModelBase
         // removed; the dialog count uses the same list.
         foreach (var g in Groups.ToList())
             await _groupRepo.DeleteAsync(g.Id);
+        _appState.SelectedGroupIds.ExceptWith(Groups.Select(g => g.Id));
 
         await LoadAsync();
         StatusMessage = "Todos os grupos removidos. Reimporte quando quiser.";
@@ -570,11 +580,12 @@ public sealed partial class GroupsViewModel : ViewModelBase
         var t = texto.ToLowerInvariant();
 
         double multiplicador = 1;
-        // Thousands are detected through "mil", a digit followed by k, or " k"; millions through a
-        // digit followed by m, or " m ". The thousands check runs first.
-        if (t.Contains("mil") || System.Text.RegularExpressions.Regex.IsMatch(t, @"\dk\b") || t.Contains(" k"))
+        // Thousands are detected through "mil" (but not "milhão"/"milhões"), a digit followed by k,
+        // or " k"; millions through "milh", a digit followed by m, or " m ". The thousands check
+        // runs first.
+        if ((t.Contains("mil") && !t.Contains("milh")) || System.Text.RegularExpressions.Regex.IsMatch(t, @"\dk\b") || t.Contains(" k"))
             multiplicador = 1_000;
-        else if (System.Text.RegularExpressions.Regex.IsMatch(t, @"\dm\b") || t.Contains(" m "))
+        else if (t.Contains("milh") || System.Text.RegularExpressions.Regex.IsMatch(t, @"\dm\b") || t.Contains(" m "))
             multiplicador = 1_000_000;
 
         // Takes the first number with at most one separator group; for example, "178 mil membros"

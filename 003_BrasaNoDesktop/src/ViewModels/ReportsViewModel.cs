@@ -49,8 +49,15 @@ public sealed partial class ReportsViewModel : ViewModelBase
         return Enum.Parse<PublishResult>(FilterResult);
     }
 
+    /// <summary>
+    /// Raised by each LoadAsync; a load that finds it changed after its search leaves the list to
+    /// the newer one, so overlapping loads do not both append rows.
+    /// </summary>
+    private int _loadVersion;
+
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         // Clearing first keeps rows from the previous search out of the new result.
         Reports.Clear();
         // Picker dates are local times and are converted to UTC before the search. "Até" is the
@@ -59,6 +66,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
             FilterFrom?.ToUniversalTime(),
             FilterTo?.Date.AddDays(1).ToUniversalTime(),
             null, null, ParseResultFilter());
+        if (version != _loadVersion) return;
         // Stored in UTC, shown in local time like the Painel; the exports keep it, as ToLocalTime
         // leaves a local time as it is.
         foreach (var r in rows) { r.Timestamp = r.Timestamp.ToLocalTime(); Reports.Add(r); }

@@ -78,9 +78,10 @@ public sealed partial class SettingsViewModel : ViewModelBase
         await _settings.SetAsync("notificacoes", NotificationsEnabled ? "true" : "false");
         await _settings.SetAsync("whatsapp", WhatsappNumber.Trim());
         await _settings.SetAsync("intervalo_minimo_grupo_dias", MinDaysBetweenPosts.ToString());
-        // The registry is changed only after all five settings are stored.
-        ApplyStartupSetting(StartWithWindows);
+        // The registry is changed only after all five settings are stored; its error text, if
+        // any, replaces the success text.
         StatusMessage = "Configurações salvas.";
+        ApplyStartupSetting(StartWithWindows);
     }
 
     private void ApplyStartupSetting(bool enable)

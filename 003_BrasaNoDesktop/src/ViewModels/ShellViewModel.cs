@@ -6,7 +6,7 @@
  * campaign, the browser session, the contents, the groups and the schedule, then asks for
  * confirmation, rebuilds the campaign's queue and hands it to CampaignRunner. The cancellation
  * source created for each run is shared with the pause and stop commands. When the runner returns,
- * the status is reset and a summary of queue counts is shown.
+ * the status is reset and a summary of queue counts is shown, unless the run was paused.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -289,19 +289,23 @@ public sealed partial class ShellViewModel : ViewModelBase
         }
         catch (OperationCanceledException)
         {
-            // Pausar and Parar cancel the token; the run then ends like one that finished.
+            // Pausar and Parar cancel the token; the finally block below then ends the run.
         }
         finally
         {
-            // This block runs whether RunAsync completes, is cancelled or throws, so every run
-            // ends with the status set to Pronto and the summary shown.
-            RunnerStatus = RunnerStatus.Pronto;
-            _appState.RunnerStatus = RunnerStatus.Pronto;
+            // This block runs whether RunAsync completes, is cancelled or throws. A paused run
+            // keeps Pausado and shows no summary; any other run ends with Pronto and the summary.
+            var pausada = RunnerStatus == RunnerStatus.Pausado;
+            if (!pausada)
+            {
+                RunnerStatus = RunnerStatus.Pronto;
+                _appState.RunnerStatus = RunnerStatus.Pronto;
+            }
             _runner.OnEvent -= OnRunnerEvent;
             _runner.RevalidateLicense = null;
 
             // Resumo final
-            await ShowCampaignSummaryAsync(campaign);
+            if (!pausada) await ShowCampaignSummaryAsync(campaign);
         }
     }
 
@@ -362,6 +366,7 @@ public sealed partial class ShellViewModel : ViewModelBase
                     break;
                 case RunnerEvent.SessionLostEvent:
                     RunnerStatus = RunnerStatus.AguardandoUsuario;
+                    _appState.RunnerStatus = RunnerStatus.AguardandoUsuario;
                     System.Windows.MessageBox.Show("Sessão do Facebook perdida. Reconecte-se e reinicie a campanha.",
                         "Sessão perdida", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                     break;
@@ -373,7 +378,8 @@ public sealed partial class ShellViewModel : ViewModelBase
     private void ScheduleCampaign() => _nav.NavigateTo(NavPage.Agendamentos);
 
     /// <summary>
-    /// Pause and Stop both cancel the same token; they differ only in the status each sets here.
+    /// Pause and Stop both cancel the same token; they differ in the status each sets here, which
+    /// the run's finally block keeps for a pause.
     /// </summary>
     [RelayCommand]
     private void PauseCampaign()
