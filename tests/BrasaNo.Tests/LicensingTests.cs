@@ -1,7 +1,7 @@
 /* Licensing through the first commit's code against the licence stand-in (stubs/LicenseServer),
    run in-process on a free loopback port: every licence and trial call is refused, transport
    failures are reported as such, the update announcement is read, and bad tokens or stored data
-   are rejected. The token key comes from 003_BrasaNoDesktop/appsettings.json; no private key. */
+   are rejected. The token key comes from BrasaNo.Desktop/appsettings.json; no private key. */
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
