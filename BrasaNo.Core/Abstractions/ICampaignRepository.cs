@@ -98,7 +98,7 @@ public interface ISettingsRepository
     Task<string?> GetAsync(string chave);
     Task SetAsync(string chave, string valor);
     Task DeleteAsync(string chave);
-    Task<IReadOnlyList<BrasaNo.Core.Models.AppSetting>> GetAllAsync();
+    Task<IReadOnlyList<AppSetting>> GetAllAsync();
 }
 
 public interface IStoryRepository
