@@ -341,9 +341,9 @@ namespace BrasaNo.Desktop.Services
                 // 'discussion|dv' and stays here. 'Buy and sell' alone returns 'marketplace|v',
                 // and no tabs with visible 'Vender algo' text returns 'marketplace|fallback'. A
                 // null reply counts as discussion.
-                var tipoGrupo = tipoResult?.Contains("marketplace") == true;
+                var isMarketplace = tipoResult?.Contains("marketplace") == true;
 
-                if (tipoGrupo)
+                if (isMarketplace)
                 {
                     // The resolved text is passed both raw and as a JS literal; the marketplace
                     // fill script uses the literal as the listing description.
@@ -766,7 +766,7 @@ namespace BrasaNo.Desktop.Services
             await Task.Delay(5000, ct); // espera a imagem processar
 
             // === PASSO 4: Preenche todos os campos interagindo nativamente ===
-            var nextScript = @"
+            var fillScript = @"
             (async function() {
                 const titulo = " + tituloEscaped + @";
                 const preco = " + precoEscaped + @";
@@ -932,7 +932,7 @@ namespace BrasaNo.Desktop.Services
             // The fill script is async, and ExecuteScriptAsync would return its promise as "{}", so
             // it runs through Runtime.evaluate, which waits for the promise and returns its value.
             var fillResult = await _webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Runtime.evaluate",
-                JsonSerializer.Serialize(new { expression = nextScript, awaitPromise = true, returnByValue = true }));
+                JsonSerializer.Serialize(new { expression = fillScript, awaitPromise = true, returnByValue = true }));
             // Five more seconds let the form settle before the next button is searched.
             await Task.Delay(5000, ct);
 
@@ -1308,15 +1308,15 @@ namespace BrasaNo.Desktop.Services
             // ancestors, stopping one level above the first container that holds more than two
             // group links. The first number followed by an optional mil, k or m and a member word
             // is kept as written, for example '15.410 membros' or '1,2 mil membros'.
-            var r = await _webView.CoreWebView2.ExecuteScriptAsync(script);
+            var reply = await _webView.CoreWebView2.ExecuteScriptAsync(script);
             // ExecuteScriptAsync replies "null" when the script produced no value, so that reply
             // and an empty reply both map to null.
-            if (string.IsNullOrEmpty(r) || r == "null") return null;
+            if (string.IsNullOrEmpty(reply) || reply == "null") return null;
 
             // The script returns JSON.stringify output, and WebView2 JSON-encodes that string a
             // second time. The first deserialize unwraps the outer string literal, turning
             // "[{\"nome\":\"A\"}]" into [{"nome":"A"}], and the second parses the array.
-            var json = JsonSerializer.Deserialize<string>(r);
+            var json = JsonSerializer.Deserialize<string>(reply);
             if (string.IsNullOrEmpty(json)) return null;
 
             // A JSON null array yields an empty list rather than null.
