@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using BrasaNo.Core;
 using BrasaNo.Core.Abstractions;
 
 namespace BrasaNo.Desktop.ViewModels;
@@ -15,7 +16,7 @@ public sealed partial class HelpViewModel : ViewModelBase
     private readonly ISettingsRepository _settings;
     public override string Title => "Ajuda";
 
-    [ObservableProperty] private string _appVersion = "1.5.0";
+    [ObservableProperty] private string _appVersion = AppInfo.Version;
 
     public HelpViewModel(ISettingsRepository settings) => _settings = settings;
 

@@ -9,6 +9,7 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using BrasaNo.Core;
 using BrasaNo.Core.Abstractions;
 using BrasaNo.Data;
 
@@ -30,7 +31,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private string _whatsappNumber = "";
     [ObservableProperty] private string _dataFolder = "";
     [ObservableProperty] private string _statusMessage = "";
-    [ObservableProperty] private string _appVersion = "1.5.0";
+    [ObservableProperty] private string _appVersion = AppInfo.Version;
     [ObservableProperty] private int _minDaysBetweenPosts;
 
     public override string Title => "Configurações";
