@@ -430,11 +430,10 @@ namespace BrasaNo.Desktop.Services
                 await Task.Delay(500, ct);
 
                 // 6. Inserir texto via CDP Input.insertText (método que funciona com Lexical)
-                var texJsonString = JsonSerializer.Serialize(texto);
                 // Builds the JSON parameters for the DevTools call: text Oi becomes {"text":
                 // "Oi"}. The serialized literal already carries its own quotes and escapes, so
                 // quotes or line breaks in the text keep the object valid.
-                var cdpParams = "{\"text\": " + texJsonString + "}";
+                var cdpParams = "{\"text\": " + textoEscaped + "}";
                 try
                 {
                     // Input.insertText delivers the string as native text input to the focused
